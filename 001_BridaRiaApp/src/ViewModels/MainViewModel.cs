@@ -251,14 +251,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             var branch = _repo.GetBranch(_settings.BranchId);
-            var title = _settings.GymName.Length > 0 ? _settings.GymName : branch?.Name ?? "";
+            var title = _settings.GymName.Length > 0 ? _settings.GymName : branch?.GymName ?? "";
             // Title order: the configured name, then the branch name, then the branch code, then a
             // fixed default.
-            if (title.Length == 0) title = branch?.Code ?? "IXVEREN MEMBERS";
+            if (title.Length == 0) title = branch?.Branch ?? "IXVEREN MEMBERS";
             GymTitle = title.ToUpper(Spanish);
-            GymSubtitle = branch is null || branch.Value.Code.Length == 0
+            GymSubtitle = branch is null || branch.Value.Branch.Length == 0
                 ? "CONTROL DE ACCESO"
-                : branch.Value.Code.ToUpper(Spanish) + "  •  CONTROL DE ACCESO";
+                : branch.Value.Branch.ToUpper(Spanish) + "  •  CONTROL DE ACCESO";
         }
         catch (Exception ex)
         {

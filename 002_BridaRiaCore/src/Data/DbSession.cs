@@ -89,7 +89,7 @@ public sealed class DbSession : IDisposable
         // With ixverented security, user and password are ignored.
         if (ixverented)
         {
-            builder.IxverentedSecurity = true;
+            builder.IntegratedSecurity = true;
         }
         else
         {

@@ -72,7 +72,7 @@ public interface IAccessRepository
     /// <summary>Member's mobile number for WhatsApp, or null when they have none.</summary>
     string? GetMemberPhone(long idSocio, int idSucursal);
     string? GetReaderName(int readerId);
-    (string Prefix, string Location)? GetBranch(int branchId);
+    (string Branch, string GymName)? GetBranch(int branchId);
 
     Member? FindInterfaceZk(string code, bool matchRfid);
     /// <summary>Looks up a member or employee by their row id, as reported by the reader.</summary>

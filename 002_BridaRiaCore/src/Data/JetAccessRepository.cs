@@ -253,7 +253,7 @@ public sealed class JetAccessRepository : IAccessRepository
     public string? GetReaderName(int readerId) => _db.Scalar<string?>(
         "SELECT Lector FROM tblLectores WHERE IdLector = {0}", readerId);
 
-    public (string Branch, string LegalName)? GetBranch(int branchId)
+    public (string Branch, string GymName)? GetBranch(int branchId)
     {
         var r = _db.QueryFirst("SELECT Sucursal, RazonSocial FROM tblSucursales WHERE IdSucursal = {0}",
             row => new { Branch = row.GetText("Sucursal"), LegalName = row.GetText("RazonSocial") }, branchId);
@@ -330,9 +330,9 @@ public sealed class JetAccessRepository : IAccessRepository
                 + "FROM tblAccesosZK A INNER JOIN tblInterfaceZK B ON A.IdSocio = B.IdSocio AND A.IdSucursalSocio = B.IdSucursalSocio "
                 + "AND iif(B.EsEmpleado > 1, 1, B.EsEmpleado) = A.EsEmpleado ORDER BY IdAccesoZK";
         return _fingerprintDb.Query(sql, r => new ZkAccess(
-            Id: r.GetLong("IdAccesoZK"),
+            IdAccesoZK: r.GetLong("IdAccesoZK"),
             Member: MemberMapper.FromRecord(r, "IdSucursalSocio"),
-            OccurredAt: r.GetDateOr("FechaAct", DateTime.Now)), []);
+            CapturedAt: r.GetDateOr("FechaAct", DateTime.Now)), []);
     }
 
     public void DeleteZkAccess(long idAccesoZk) => _fingerprintDb.Execute(

@@ -10,13 +10,13 @@ internal static class MemberMapper
         // idSucursalColumn lets a caller read the branch from another column. The optional columns
         // are probed first, so queries that leave them out still map, with false or NoExpiration.
         return new Member(
-            idSocio: record.GetLong("IdSocio"),
-            idSucursal: record.GetInt(idSucursalColumn),
-            idFamiliar: record.GetInt("IdFamiliar"),
-            isEmployee: record.GetInt("EsEmpleado") > 0,
-            name: record.GetText("Socio"),
-            code: record.GetText("CodigoSocio"),
-            expiration: record.GetDateOr("FechaVencimiento", Member.NoExpiration))
+            IdSocio: record.GetLong("IdSocio"),
+            IdSucursal: record.GetInt(idSucursalColumn),
+            IdFamiliar: record.GetInt("IdFamiliar"),
+            IsEmployee: record.GetInt("EsEmpleado") > 0,
+            Name: record.GetText("Socio"),
+            Code: record.GetText("CodigoSocio"),
+            ExpirationDate: record.GetDateOr("FechaVencimiento", Member.NoExpiration))
         {
             HasNoFingerprint = HasColumn(record, "SinHuella") && record.GetInt("SinHuella") != 0,
             HasLocker = HasColumn(record, "TieneLocker") && record.GetInt("TieneLocker") != 0,

@@ -29,7 +29,7 @@ public static class AccessHighlights
         }
 
         // Lo que pide acción manda sobre los logros: un logro no se le cuelga a quien debe pagar.
-        if (result.PendingWaiver || result.Tone is AccessTone.Warning or AccessTone.Critical)
+        if (result.PendingWaiver || result.Tone is AccessTone.Warning or AccessTone.Urgent)
         {
             return AccessHighlight.Renewal;
         }
@@ -70,5 +70,5 @@ public static class AccessHighlights
 
     /// <summary>Si al socio le toca la invitación a renovar.</summary>
     public static bool InvitesToRenew(AccessResult result) =>
-        For(result) == AccessHighlight.Renewal && result.Tone is AccessTone.Warning or AccessTone.Critical;
+        For(result) == AccessHighlight.Renewal && result.Tone is AccessTone.Warning or AccessTone.Urgent;
 }

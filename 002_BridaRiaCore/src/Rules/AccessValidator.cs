@@ -50,7 +50,7 @@ public sealed class AccessValidator
         }
 
         var basis = EffectiveExpiration(member.ExpirationDate) < Today
-            ? AccessBasis.ExtendedMembership
+            ? AccessBasis.GracePeriod
             : AccessBasis.ActiveMembership;
         return AccessDecision.Grant("VIGENTE HASTA " + FormatDate(member.ExpirationDate), _settings.ClearMilliseconds, basis);
     }

@@ -59,6 +59,9 @@ public sealed class RenewalVoiceScript
         return first + ", " + text;
     }
 
+    /// <summary>Whether the script has a line for this result.</summary>
+    public static bool Applies(AccessResult result) => LineFor(result) != null;
+
     private static Line? LineFor(AccessResult result)
     {
         if (result.Member.IsEmployee) return null;   // employees don't renew

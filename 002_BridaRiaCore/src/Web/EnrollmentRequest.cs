@@ -105,12 +105,12 @@ public sealed class EnrollmentRequestWatcher : IDisposable
         // "id" and "idSolicitud" are required. If either is missing or not a number this throws,
         // Poll logs it as an error, and the busy flag is not set.
         var member = new Domain.Member(
-            id: s.GetProperty("id").GetInt64(),
-            idSucursal: 0, idDeporte: 0,
-            isEmployee: isEmployee,
-            name: s.TryGetProperty("nombre", out var n) ? n.GetString() ?? "" : "",
-            code: s.TryGetProperty("codigo", out var c) ? c.GetString() ?? "" : "",
-            expires: isEmployee ? LocalAccessRepository.EmployeeExpiration : expires ?? Domain.Member.NoExpiration);
+            IdSocio: s.GetProperty("id").GetInt64(),
+            IdSucursal: 0, IdFamiliar: 0,
+            IsEmployee: isEmployee,
+            Name: s.TryGetProperty("nombre", out var n) ? n.GetString() ?? "" : "",
+            Code: s.TryGetProperty("codigo", out var c) ? c.GetString() ?? "" : "",
+            ExpirationDate: isEmployee ? LocalAccessRepository.EmployeeExpiration : expires ?? Domain.Member.NoExpiration);
 
         return new EnrollmentRequest(s.GetProperty("idSolicitud").GetInt64(), member);
     }

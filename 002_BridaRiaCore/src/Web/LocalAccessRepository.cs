@@ -33,13 +33,13 @@ public sealed class LocalAccessRepository : IAccessRepository
     }
 
     public static Member ToMember(LocalMember m) => new(
-        id: m.Id, idSucursal: m.IdSucursal, idDeporte: 0, isEmployee: false, name: m.Name, code: m.Code,
-        expires: m.Expires ?? Member.NoExpiration);
+        IdSocio: m.Id, IdSucursal: m.IdSucursal, IdFamiliar: 0, IsEmployee: false, Name: m.Name, Code: m.Code,
+        ExpirationDate: m.Expires ?? Member.NoExpiration);
 
     public static Member ToMember(LocalEmployee e) => new(
-        id: e.Id, idSucursal: 0, idDeporte: 0, isEmployee: true, name: e.Name,
-        code: "USU" + e.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-        expires: EmployeeExpiration);
+        IdSocio: e.Id, IdSucursal: 0, IdFamiliar: 0, IsEmployee: true, Name: e.Name,
+        Code: "USU" + e.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        ExpirationDate: EmployeeExpiration);
 
     /// <summary>
     /// Employees get null without a store lookup.
@@ -68,6 +68,7 @@ public sealed class LocalAccessRepository : IAccessRepository
         return taken;
     }
     public int? TakeWebSession(Member m, int branchId) => null;
+    public bool HasSessionPlans(Member m) => Socio(m)?.Sessions is not null;
     public MembershipExtension? GetExpiredMembershipExtension(Member m) => null;
     public TimeWindow? GetWeekdayQuotaHours(Member m, int mysqlWeekday) => null;
     public TimeWindow? GetQuotaHours(Member m)
@@ -151,7 +152,7 @@ public sealed class LocalAccessRepository : IAccessRepository
     /// Null only when both names are empty. A missing one becomes "". The tuple order is branch
     /// first, then gym.
     /// </summary>
-    public (string branch, string gym)? GetBranch(int branchId) =>
+    public (string Branch, string GymName)? GetBranch(int branchId) =>
         _store.GetState("gimnasio.nombre") is var g && _store.GetState("gimnasio.sucursal") is var s && (g?.Length > 0 || s?.Length > 0)
             ? (s ?? "", g ?? "")
             : null;

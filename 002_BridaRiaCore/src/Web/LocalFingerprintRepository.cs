@@ -91,11 +91,11 @@ public sealed class LocalFingerprintRepository : IFingerprintRepository
                             && DateTime.TryParseExact(v.GetString(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
                                 System.Globalization.DateTimeStyles.None, out var d) ? d : null;
         return new Member(
-            id: p.GetProperty("id").GetInt64(),
-            idSucursal: 0, idDeporte: 0,
-            isEmployee: isEmployee,
-            name: p.GetProperty("nombre").GetString() ?? "",
-            code: p.GetProperty("codigo").GetString() ?? "",
-            expires: isEmployee ? LocalAccessRepository.EmployeeExpiration : expires ?? Member.NoExpiration);
+            IdSocio: p.GetProperty("id").GetInt64(),
+            IdSucursal: 0, IdFamiliar: 0,
+            IsEmployee: isEmployee,
+            Name: p.GetProperty("nombre").GetString() ?? "",
+            Code: p.GetProperty("codigo").GetString() ?? "",
+            ExpirationDate: isEmployee ? LocalAccessRepository.EmployeeExpiration : expires ?? Member.NoExpiration);
     }
 }
