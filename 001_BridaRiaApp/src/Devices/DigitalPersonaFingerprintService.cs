@@ -1,3 +1,4 @@
+using System.IO;
 using BridaRia.Core;
 using BridaRia.Core.Devices;
 using BridaRia.Core.Domain;

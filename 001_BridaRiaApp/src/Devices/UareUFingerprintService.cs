@@ -375,7 +375,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
             if (++_startFailures == 1)
             {
                 _log.Warn("No hay lector U.are.U reconocido por el SDK 3.x; se reintenta cada 30 s");
-                RaiseStatusLater(ReaderEvent.Off);
+                RaiseStatusLater(ReaderEvent.Disconnected);
             }
 
             return;
@@ -406,7 +406,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
             {
                 _log.Info($"Captura U.are.U recuperada tras {_startFailures} intento(s)");
                 _startFailures = 0;
-                RaiseStatusLater(ReaderEvent.On);
+                RaiseStatusLater(ReaderEvent.Connected);
             }
 
             IsAvailable = true;
@@ -417,7 +417,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
             if (++_startFailures == 1)
             {
                 _log.Error("No se pudo iniciar la captura U.are.U", ex);
-                RaiseStatusLater(ReaderEvent.Off);
+                RaiseStatusLater(ReaderEvent.Disconnected);
             }
 
             // The reader is dropped after a failed start, so the next Arm enumerates and opens it
@@ -514,7 +514,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
                     ReleaseReader();
                 }
 
-                ReaderStatusChanged?.Invoke(this, new ReaderStatusEventArgs(ReaderEvent.Off, _serial));
+                ReaderStatusChanged?.Invoke(this, new ReaderStatusEventArgs(ReaderEvent.Disconnected, _serial));
             }, "soltar el lector U.are.U tras una falla"));
             return;
         }
@@ -549,7 +549,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
             return;
         }
 
-        OnReaderEvent(ReaderEvent.FingerTouch);
+        OnReaderEvent(ReaderEvent.FingerTouched);
         var fid = result.Data;
 
         EnrollmentSession? session;

@@ -65,6 +65,9 @@ public sealed partial class EnrollViewModel : ObservableObject
 
     public bool CanCapture => Selected != null && !IsCapturing && !IsSaved;
 
+    /// <summary>Made for an enrolment request from the web panel.</summary>
+    public bool IsRemoteRequest => _requestId is not null;
+
     public string SelectedLabel => Selected != null ? $"{Selected.Code}  •  {Selected.Name}" : "Ningún socio seleccionado";
 
     partial void OnSelectedChanged(Member? value)

@@ -46,7 +46,7 @@ public sealed record RecentAccessItem(
             photo,
             result.Member.Initials,
             Core.Engagement.AccessHighlights.ShowsStreak(result),
-            result.Tone == AccessTone.Heart,
+            result.Tone == AccessTone.Comeback,
             tagText,
             tagIcon);
 }

@@ -97,7 +97,7 @@ public sealed partial class MainViewModel
 
         // A pending waiver takes the branch above and is always urgent. Here urgency follows only
         // the tone.
-        IsUrgent = result.Tone == AccessTone.RenewToday;
+        IsUrgent = result.Tone == AccessTone.Urgent;
         var daysLeft = result.DaysLeft;
         RenewalTitle = IsUrgent ? "¡RENUEVA HOY!" : "¡RENUEVA TU MEMBRESÍA!";
         // Days 0 and 1 get their own wording. With 5 days left it reads "TE QUEDAN 5 DÍAS".
@@ -122,7 +122,7 @@ public sealed partial class MainViewModel
         // The level is copied even when no milestone is shown.
         MilestoneLevel = engagement.MilestoneLevel;
 
-        ShowMotivation = highlight == AccessHighlight.Chart && _settings.MotivationEnabled;
+        ShowMotivation = highlight == AccessHighlight.Motivation && _settings.MotivationEnabled;
         if (ShowMotivation)
         {
             MotivationPhrase = Phrases.Next(spoken);

@@ -19,6 +19,7 @@ using BridaRia.Core.Devices;
 using BridaRia.Core.Domain;
 using BridaRia.Core.Engagement;
 using BridaRia.Core.Logging;
+using BridaRia.Core.Media;
 using BridaRia.Core.Rules;
 using BridaRia.Core.Services;
 using BridaRia.Core.Voice;
@@ -136,7 +137,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _softNoticeText = "";
 
     /// <summary>Las frases motivacionales que se rotan detrás de la gráfica.</summary>
-    public MotivationPhrases Phrases { get; init; } = MotivationPhrases.Load();
+    public MotivationPhrases Phrases { get; init; } = MotivationPhrases.Load("");
 
     /// <summary>Carpeta de promociones de renovación que se rota en la pantalla del socio.</summary>
     public ImageFolder RenewalPromos { get; init; } = ImageFolder.Empty;
@@ -361,10 +362,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ReaderOnline = false;
                 ReaderStatusText = "LECTOR DESCONECTADO";
                 break;
-            case ReaderEvent.FingerDown:
+            case ReaderEvent.FingerTouched:
                 if (State == ScreenState.Idle) StatusLine = "LEYENDO";
                 break;
-            case ReaderEvent.FingerUp:
+            case ReaderEvent.FingerGone:
                 if (State == ScreenState.Idle) StatusLine = "";
                 break;
         }
@@ -485,7 +486,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         ResultMessage = result.Message;
         Tone = result.Tone;
         // A pending waiver is painted with the renew-today brush whatever its tone.
-        ToneBrush = result.PendingWaiver ? BrushFor(AccessTone.RenewToday) : BrushFor(result.Tone);
+        ToneBrush = result.PendingWaiver ? BrushFor(AccessTone.Urgent) : BrushFor(result.Tone);
         IsGranted = result.IsGranted;
         Photo = images.Photo;
         PromoImage = images.Promo;
@@ -743,7 +744,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return ("EMPLEADO", "Employee");
         if (result.PendingWaiver)
             return ("FIRMAR RESPONSIVA", "Renew");
-        if (result.Tone is AccessTone.ExpiringSoon or AccessTone.RenewToday)
+        if (result.Tone is AccessTone.Warning or AccessTone.Urgent)
         {
             var daysLeft = result.DaysLeft;
             var tag = daysLeft switch
@@ -765,8 +766,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return ("ACCESO PERMITIDO  •  FIRMA TU RESPONSIVA", "Warning");
         return result.Tone switch
         {
-            AccessTone.ExpiringSoon => ("ACCESO PERMITIDO  •  PRÓXIMO A VENCER", "Warning"),
-            AccessTone.RenewToday => ("ACCESO PERMITIDO  •  RENUEVA HOY", "Warning"),
+            AccessTone.Warning => ("ACCESO PERMITIDO  •  PRÓXIMO A VENCER", "Warning"),
+            AccessTone.Urgent => ("ACCESO PERMITIDO  •  RENUEVA HOY", "Warning"),
             AccessTone.Employee => ("ACCESO PERMITIDO  •  EMPLEADO", "Employee"),
             AccessTone.Comeback => ("ACCESO PERMITIDO", "Heart"),
             _ => ("ACCESO PERMITIDO", "Check"),
@@ -777,9 +778,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         var key = tone switch
         {
-            AccessTone.Granted => "GreenBrush",
-            AccessTone.ExpiringSoon => "OrangeBrush",
-            AccessTone.RenewToday => "RedBrush",
+            AccessTone.Green => "GreenBrush",
+            AccessTone.Warning => "OrangeBrush",
+            AccessTone.Urgent => "RedBrush",
             AccessTone.Denied => "RedDeepBrush",
             AccessTone.Employee => "EmployeeBrush",
             AccessTone.Comeback => "ComebackBrush",
