@@ -8,6 +8,7 @@ using BridaRia.App.Views;
 using BridaRia.Core.Config;
 using BridaRia.Core.Data;
 using BridaRia.Core.Devices;
+using BridaRia.Core.Domain;
 using BridaRia.Core.Engagement;
 using BridaRia.Core.Logging;
 using BridaRia.Core.Media;
@@ -108,6 +109,15 @@ public partial class App : Application
             });
             viewModel.ResultShown += sounds.Play;
 
+            // Las entradas al registro de huella: el botón y el comando, un código tecleado de
+            // un socio sin huella, el menú de la bandeja y las solicitudes de la web.
+            viewModel.EnrollRequested += member => OpenEnroll(viewModel, member, null);
+            if (requests is not null)
+            {
+                requests.Requested += request =>
+                    Dispatcher.BeginInvoke(() => OpenEnroll(viewModel, request.Member, request.Id));
+            }
+
             if (settings.LightMode) viewModel.EnableLightMode("ModoLigero=1 en cfgLocal.ini");
             else if (sync?.IsLightClient == true) viewModel.EnableLightMode("cliente ligero según la web");
             else if (RenderQuality.IsSoftwareRendering) viewModel.EnableLightMode(RenderQuality.Describe());
@@ -116,7 +126,7 @@ public partial class App : Application
             MainWindow = window;
             window.Show();
 
-            Own(new TrayShell("BridaRia " + version, logsDirectory, () => { }, Shutdown));
+            Own(new TrayShell("BridaRia " + version, logsDirectory, () => OpenEnroll(viewModel, null, null), Shutdown));
 
             await viewModel.InitializeAsync();
         }
@@ -126,6 +136,17 @@ public partial class App : Application
             MessageBox.Show("No se pudo iniciar el programa: " + ex.Message, "BridaRia", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
         }
+    }
+
+    /// <summary>
+    /// Abre el registro de huella; al guardar una huella se recargan las plantillas para que el
+    /// lector la reconozca de inmediato.
+    /// </summary>
+    private void OpenEnroll(MainViewModel viewModel, Member? member, long? requestId)
+    {
+        var enroll = viewModel.CreateEnrollViewModel(member, requestId);
+        enroll.TemplateSaved += () => _ = viewModel.ReloadTemplatesAsync();
+        new EnrollWindow(enroll) { Owner = MainWindow }.ShowDialog();
     }
 
     /// <summary>
