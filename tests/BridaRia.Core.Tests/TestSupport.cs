@@ -67,5 +67,38 @@ public sealed class WebStation : IDisposable
         DateTime? birth = null, bool waiver = true, string phone = "", string name = "Ana Ruiz") =>
         new(id, 1, name, code.Length > 0 ? code : "S" + id, card, phone, 0, expires, null, null, sessions, birth, waiver, null);
 
+    /// <summary>Rejections the store holds.</summary>
+    public int Rejections()
+    {
+        using var db = new SqliteConnection("Data Source=" + Store.Path);
+        db.Open();
+        using var count = db.CreateCommand();
+        count.CommandText = "SELECT COUNT(*) FROM Rechazos";
+        return Convert.ToInt32(count.ExecuteScalar());
+    }
+
     public void Dispose() => Folder.Dispose();
+
+    /// <summary>Waits, at most five seconds, for what runs in the background.</summary>
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var waited = 0; !condition() && waited < 5000; waited += 20) await Task.Delay(20);
+        Assert.True(condition());
+    }
+}
+
+/// <summary>A serial line to a relay that records what is written, or fails as a port that stopped answering.</summary>
+public sealed class RecordingLine : ISerialLine
+{
+    public List<byte[]> Writes { get; } = [];
+    public bool Fails { get; init; }
+    public bool IsOpen { get; private set; } = true;
+
+    public void Write(byte[] data)
+    {
+        if (Fails) throw new IOException("El puerto no responde");
+        lock (Writes) Writes.Add(data);
+    }
+
+    public void Dispose() => IsOpen = false;
 }
