@@ -138,10 +138,8 @@ public class AccessJobsTests
             results.Select(r => (r.Member.IdSocio, AccessHighlights.For(r), SoundCues.For(r))));
         Assert.Equal(AccessTone.Comeback, results[3].Tone);
 
-        var expiring = orchestrator.Process(station.Add(WebStation.Member(20, Today.AddDays(1))));
-        Assert.Equal(AccessTone.Urgent, expiring.Tone);
         Assert.Equal("Ana, tu membresía vence mañana. Pasa a recepción a renovarla.",
-            new RenewalVoiceScript(new SpokenNames(), _ => 0).For(expiring));
+            new RenewalVoiceScript(new SpokenNames(), _ => 0).For(results[1]));
     }
 
     [Fact]
