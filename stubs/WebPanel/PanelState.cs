@@ -85,40 +85,37 @@ public sealed class PanelState
         }
 
         var after = Long(body, "despuesDe") ?? 0;
-        var rest = _data.Socios.Where(m => m.Id > after).OrderBy(m => m.Id).ToList();
-        var page = rest.Take(PageSize).ToList();
+        var (page, last) = Page(_data.Socios.Where(m => m.Id > after).OrderBy(m => m.Id));
         return new JsonObject
         {
             ["socios"] = Node(page),
             ["corte"] = cut,
             ["siguiente"] = page.Count > 0 ? page[^1].Id : after,
-            ["fin"] = rest.Count <= PageSize,
+            ["fin"] = last,
         };
     }
 
     private JsonObject Templates(JsonObject body)
     {
         var cursor = Text(body, "cursor") is { } text ? long.Parse(text, CultureInfo.InvariantCulture) : 0;
-        var rest = _data.Huellas.Where(t => t.Seq > cursor).OrderBy(t => t.Seq).ToList();
-        var page = rest.Take(PageSize).ToList();
+        var (page, last) = Page(_data.Huellas.Where(t => t.Seq > cursor).OrderBy(t => t.Seq));
         return new JsonObject
         {
             ["huellas"] = Node(page),
             ["cursor"] = (page.Count > 0 ? page[^1].Seq : cursor).ToString(CultureInfo.InvariantCulture),
-            ["completo"] = rest.Count <= PageSize,
+            ["completo"] = last,
         };
     }
 
     private JsonObject History(JsonObject body)
     {
         var cursor = Long(body, "cursor") ?? 0;
-        var rest = _data.Visitas.Where(v => v.IdVisita > cursor).OrderBy(v => v.IdVisita).ToList();
-        var page = rest.Take(PageSize).ToList();
+        var (page, last) = Page(_data.Visitas.Where(v => v.IdVisita > cursor).OrderBy(v => v.IdVisita));
         return new JsonObject
         {
             ["visitas"] = Node(page),
             ["cursor"] = page.Count > 0 ? page[^1].IdVisita : cursor,
-            ["fin"] = rest.Count <= PageSize,
+            ["fin"] = last,
         };
     }
 
@@ -288,6 +285,13 @@ public sealed class PanelState
     {
         ["id"] = e.Id, ["esEmpleado"] = true, ["nombre"] = e.Nombre, ["codigo"] = "USU" + e.Id,
     };
+
+    /// <summary>One page of rows in order, and whether it is the last one.</summary>
+    private static (List<T> Page, bool Last) Page<T>(IEnumerable<T> ordered)
+    {
+        var rows = ordered.Take(PageSize + 1).ToList();
+        return (rows.Take(PageSize).ToList(), rows.Count <= PageSize);
+    }
 
     private static JsonNode Node<T>(IEnumerable<T> rows) => JsonSerializer.SerializeToNode(rows.ToList(), Json)!;
 
