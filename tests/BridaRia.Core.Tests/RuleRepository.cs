@@ -5,8 +5,7 @@ namespace BridaRia.Core.Tests;
 
 /// <summary>
 /// A test's own IAccessRepository, for the answers LocalAccessRepository never gives (reader
-/// quota, debt, extension, class schedule, daily membership, daily limit). It records what the
-/// orchestrator writes.
+/// quota, debt, extension, class schedule, daily membership, daily limit).
 /// </summary>
 public sealed class RuleRepository : IAccessRepository
 {
@@ -25,7 +24,6 @@ public sealed class RuleRepository : IAccessRepository
     public bool DailyMembership { get; set; }
     public int DailyLimit { get; set; }
     public int Visits { get; set; }
-    public List<string> Written { get; } = [];
 
     public bool HasReaderQuota(Member member, int readerId) => ReaderQuota;
     public double? SecondsSinceLastVisit(Member member) => SecondsSinceVisit;
@@ -48,10 +46,10 @@ public sealed class RuleRepository : IAccessRepository
     public IReadOnlyList<DateTime> GetVisitDays(Member member) => [];
     public DateTime? GetBirthDate(Member member) => null;
     public bool? HasSignedWaiver(Member member) => null;
-    public void InsertVisit(Member member, bool isExit, int readerId) => Written.Add("visit");
-    public void InsertAttendance(Member member, bool isExit, int readerId) => Written.Add("attendance");
-    public void InsertRejection(Member member, int branchId, string reason) => Written.Add("rejection");
-    public void InsertAlert(int branchId, string text) => Written.Add("alert");
+    public void InsertVisit(Member member, bool isExit, int readerId) { }
+    public void InsertAttendance(Member member, bool isExit, int readerId) { }
+    public void InsertRejection(Member member, int branchId, string reason) { }
+    public void InsertAlert(int branchId, string text) { }
     public string? GetMemberPhone(long idSocio, int idSucursal) => null;
     public string? GetReaderName(int readerId) => null;
     public (string Branch, string GymName)? GetBranch(int branchId) => null;
