@@ -59,7 +59,9 @@ public class AccessJobsTests
         Assert.Equal(1001, lookup.Find(" S1001_\r")?.IdSocio);
         Assert.Equal(1002, lookup.Find("1002")?.IdSocio);
         Assert.Equal(1004, lookup.Find("0012345678")?.IdSocio);
-        Assert.Equal(1004, lookup.Find("45678")?.IdSocio);
+        Assert.Equal(1004, lookup.Find("9912345678")?.IdSocio);
+        Assert.Null(lookup.Find("45678"));
+        Assert.Null(lookup.Find("*"));
         Assert.Equal((7L, true), lookup.Find("USU7") is { } byCode ? (byCode.IdSocio, byCode.IsEmployee) : default);
         Assert.Equal((7L, true), lookup.Find("*7") is { } byStar ? (byStar.IdSocio, byStar.IsEmployee) : default);
         Assert.Null(lookup.Find("S1001'"));

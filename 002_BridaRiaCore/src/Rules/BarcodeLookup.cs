@@ -47,7 +47,8 @@ public sealed class BarcodeLookup
 
         var withoutStar = code.Replace("*", "");
         var found = FindInInterfaceZk(code) ?? FindInMainTables(withoutStar);
-        if (found is not null)
+        // Only a code as long as a card number falls back to the card's last digits.
+        if (found is not null || withoutStar.Length < RfidMinimumLength)
         {
             return found;
         }
