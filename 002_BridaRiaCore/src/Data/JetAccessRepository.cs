@@ -55,7 +55,7 @@ public sealed class JetAccessRepository : IAccessRepository
     /// attendances below.
     /// </summary>
     public double? SecondsSinceLastVisit(Member m) => _db.Scalar<double?>(
-        "SELECT DATEDIFF('s', MAX(FechaVisita), Now()) AS Segundos FROM tblVisitas WHERE IdSocio = {0} AND IdFamiliar = {1}", m.IdSocio, m.IdFamiliar);
+        "SELECT DATEDIFF('s', MAX(FechaVisita), Now()) AS Segundos FROM tblVisitas WHERE IdSocio = {0} AND IdSucursalSocio = {1} AND IdFamiliar = {2}", m.IdSocio, m.IdSucursal, m.IdFamiliar);
 
     public double? SecondsSinceLastAttendance(long userId) => _db.Scalar<double?>(
         "SELECT DATEDIFF('s', MAX(FechaAsistencia), Now()) AS Segundos FROM tblAsistencias WHERE IdUsuario = {0}", userId);

@@ -120,7 +120,7 @@ public sealed class JetFingerprintRepository : IFingerprintRepository
             // orderByHour applies only here. The SQL Server query always sorts by FechaAct, newest
             // first.
             string orden = orderByHour
-                ? "ORDER BY iif(HOUR(Now())-HOUR(FechaAct)=-1,HOUR(Now())-HOUR(FechaAct)*-1,HOUR(Now())-HOUR(FechaAct))"
+                ? "ORDER BY iif(HOUR(Now())-HOUR(FechaAct)=-1,(HOUR(Now())-HOUR(FechaAct))*-1,HOUR(Now())-HOUR(FechaAct))"
                 : "ORDER BY FechaAct DESC";
             sql = "SELECT IdSocio, IdSucursal, IdFamiliar, EsEmpleado, Huella, Socio, CodigoSocio, FechaVencimiento, FechaAct " +
                   "FROM tblSociosHuellas WHERE Socio <> '' AND iif(EsEmpleado=0,FechaVencimiento,Now()) > Now()-{0} " +
@@ -195,7 +195,7 @@ public sealed class JetFingerprintRepository : IFingerprintRepository
                         "ON A.IdSocio = B.IdSocio AND A.IdSucursal = B.IdSucursal " +
                         "SET A.Socio = B.Nombres, A.CodigoSocio = B.CodigoBarras, " +
                         "A.FechaVencimiento = B.FechaVencimiento WHERE A.EsEmpleado = 0 " +
-                        "AND A.IdSocio = {0} AND A.IdSucursal = {1}",
+                        "AND A.IdSocio = {0} AND A.IdSucursal = {1} AND A.IdFamiliar = 0",
                 m.IdSocio, m.IdSucursal);
         }
         else
@@ -203,9 +203,11 @@ public sealed class JetFingerprintRepository : IFingerprintRepository
             _db.Execute("UPDATE tblFamiliares SET Huella = {0}, Modificado = 1 " +
                         "WHERE IdSocio = {1} AND IdSucursal = {2} AND IdFamiliar = {3}",
                 template, m.IdSocio, m.IdSucursal, m.IdFamiliar);
-            _db.Execute("UPDATE tblSociosHuellas AS A INNER JOIN tblFamiliares AS B " +
-                        "ON A.IdSocio = B.IdSocio AND A.IdSucursal = B.IdSucursal AND A.IdFamiliar = B.IdFamiliar " +
-                        "SET A.Socio = B.Familiar, A.CodigoSocio = B.CodigoFamiliar " +
+            // The family row takes the member's expiry, as SyncFromMembers gives it.
+            _db.Execute("UPDATE (tblSociosHuellas AS A INNER JOIN tblFamiliares AS B " +
+                        "ON A.IdSocio = B.IdSocio AND A.IdSucursal = B.IdSucursal AND A.IdFamiliar = B.IdFamiliar) " +
+                        "INNER JOIN tblSocios AS C ON A.IdSocio = C.IdSocio AND A.IdSucursal = C.IdSucursal " +
+                        "SET A.Socio = B.Familiar, A.CodigoSocio = B.CodigoFamiliar, A.FechaVencimiento = C.FechaVencimiento " +
                         "WHERE A.EsEmpleado = 0 AND A.IdSocio = {0} AND A.IdSucursal = {1} AND A.IdFamiliar = {2}",
                 m.IdSocio, m.IdSucursal, m.IdFamiliar);
         }
