@@ -653,6 +653,7 @@ public sealed class DigitalPersonaFingerprintService
         // The timer is disposed outside the lock; a tick already running returns early because
         // _disposed is set.
         _watchdog.Dispose();
+        System.Windows.Forms.Application.ThreadException -= _sdkThreadException;
         lock (_captureGate) DisposeCapture();
     }
 

@@ -236,7 +236,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
     }
 
     /// <summary>
-    /// The new session takes over captures from any earlier one.
+    /// The new session takes over captures from any earlier one, which ends with null.
     /// </summary>
     public Task<byte[]?> EnrollAsync(IProgress<EnrollmentProgress> progress, CancellationToken cancellationToken)
     {
@@ -244,6 +244,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
 
         lock (_enrollGate)
         {
+            _enrollment?.Completion.TrySetResult(null);
             _enrollment = session;
         }
 
@@ -510,8 +511,10 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
                 lock (_gate)
                 {
                     // ReleaseReader also clears _armed, which lets the watchdog attach and arm
-                    // again if capture is still wanted.
+                    // again if capture is still wanted. Counted as a failure, so that recovery
+                    // raises Connected.
                     ReleaseReader();
+                    _startFailures++;
                 }
 
                 ReaderStatusChanged?.Invoke(this, new ReaderStatusEventArgs(ReaderEvent.Disconnected, _serial));

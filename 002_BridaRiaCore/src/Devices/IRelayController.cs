@@ -10,7 +10,7 @@ public interface IRelayController : IDisposable
     /// </summary>
     event Action? ProblemChanged;
 
-    /// <summary>Current failure description, or null when the last operation went through.</summary>
+    /// <summary>Current failure description, or empty when the last operation went through.</summary>
     string? Problem { get; }
 
     /// <summary>True while a turnstile is expected to sense the member's passage.</summary>

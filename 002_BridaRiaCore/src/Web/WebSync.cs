@@ -52,7 +52,8 @@ public sealed class WebSync : IDisposable
     private readonly ILog _log;
     private readonly CancellationTokenSource _stop = new();
     private Task? _loop;
-    private string? _lastProblem;
+    // Not null at first, so the first successful cycle logs its summary too.
+    private string? _lastProblem = "";
 
     public WebSync(LocalStore store, IWebApi api, WebSettings settings, string photosPath,
         IClock clock, ILog log)
