@@ -53,10 +53,7 @@ public sealed class BarcodeLookup
             return found;
         }
 
-        var suffix = withoutStar.Length <= RfidSuffixLength
-            ? withoutStar
-            : withoutStar[^RfidSuffixLength..];
-        return _repo.FindInterfaceZkByRfidSuffix(suffix);
+        return _repo.FindInterfaceZkByRfidSuffix(withoutStar[^RfidSuffixLength..]);
     }
 
     /// <summary>
@@ -85,7 +82,7 @@ public sealed class BarcodeLookup
                 : null;
         }
 
-        if (code.Length > 6)
+        if (code.Length >= RfidMinimumLength)
         {
             return _repo.FindByRfid(code);
         }
