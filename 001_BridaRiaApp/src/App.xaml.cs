@@ -78,7 +78,7 @@ public partial class App : Application
                 var db = Own(DbSession.ForOleDb(settings.OleDbProvider, settings.DatabasePath, ""));
                 var fingerprintDb = settings.IsSqlServerFingerprints
                     ? Own(DbSession.ForSqlServer(settings.SqlServer, settings.SqlDatabase, settings.SqlUser, settings.SqlPassword,
-                        settings.SqlIxverentedSecurity, settings.SqlEncrypt, settings.SqlTrustServerCertificate))
+                        settings.SqlIntegratedSecurity, settings.SqlEncrypt, settings.SqlTrustServerCertificate))
                     : db;
                 repo = new JetAccessRepository(db, fingerprintDb);
                 fingerprints = new JetFingerprintRepository(db, fingerprintDb, settings.ServerPath, _log);

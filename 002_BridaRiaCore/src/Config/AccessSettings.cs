@@ -106,7 +106,7 @@ public sealed class AccessSettings
     public string SqlDatabase { get; init; } = "";
     public string SqlUser { get; init; } = "";
     public string SqlPassword { get; init; } = "";
-    public bool SqlIxverentedSecurity { get; init; }
+    public bool SqlIntegratedSecurity { get; init; }
     /// <summary>
     /// Both flags default to true here and in FromIni. Only an explicit 0 in the server INI turns
     /// them off.
@@ -336,7 +336,7 @@ public sealed class AccessSettings
             SqlDatabase = server.GetString("HUELLASQLSERVER", "BaseDatos"),
             SqlUser = server.GetString("HUELLASQLSERVER", "Usuario"),
             SqlPassword = server.GetString("HUELLASQLSERVER", "Passwd"),
-            SqlIxverentedSecurity = server.GetBool("HUELLASQLSERVER", "IxverentedSecurity"),
+            SqlIntegratedSecurity = server.GetBool("HUELLASQLSERVER", "IntegratedSecurity"),
             SqlEncrypt = server.GetBool("HUELLASQLSERVER", "Encrypt", true),
             SqlTrustServerCertificate = server.GetBool("HUELLASQLSERVER", "TrustServerCertificate", true),
 

@@ -76,7 +76,7 @@ public sealed class DbSession : IDisposable
         return new DbSession(() => new OleDbConnection(connectionString), DbProviderKind.OleDb, databasePath);
     }
 
-    public static DbSession ForSqlServer(string server, string database, string user, string password, bool ixverented, bool encrypt, bool trustServerCertificate)
+    public static DbSession ForSqlServer(string server, string database, string user, string password, bool integrated, bool encrypt, bool trustServerCertificate)
     {
         SqlConnectionStringBuilder builder = new()
         {
@@ -86,8 +86,8 @@ public sealed class DbSession : IDisposable
             TrustServerCertificate = trustServerCertificate
         };
 
-        // With ixverented security, user and password are ignored.
-        if (ixverented)
+        // With integrated security, user and password are ignored.
+        if (integrated)
         {
             builder.IntegratedSecurity = true;
         }
