@@ -83,7 +83,7 @@ public sealed class UareUFingerprintService : IFingerprintService, IDisposable
         _log = log;
         _storeAnsi = storeAnsi;
         // A 1-in-n FAR is a false-accept probability of (2^31 - 1) / n.
-        _identifyThreshold = int.MaxValue / Math.Max(1000, farDenominator);
+        _identifyThreshold = ProbabilityOne / Math.Max(1000, farDenominator);
         // First fires after one period and then repeats. Safely keeps exceptions from escaping the
         // timer's thread-pool callback.
         _watchdog = new System.Threading.Timer(_ => Safely(Watchdog, "el vigilante del lector U.are.U"),

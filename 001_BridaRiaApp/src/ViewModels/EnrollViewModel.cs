@@ -120,7 +120,7 @@ public sealed partial class EnrollViewModel : ObservableObject
         // Kept in a local because the field is nulled in finally. Late progress callbacks and
         // remote reports still use this capture's source.
         var capture = _capture;
-        ReportRemote("capturando", 0, "Coloca el dedo en el lector", capture);
+        ReportRemote(EnrollmentState.Capturing, 0, "Coloca el dedo en el lector", capture);
 
         var progress = new Progress<EnrollmentProgress>(p =>
         {
@@ -132,7 +132,7 @@ public sealed partial class EnrollViewModel : ObservableObject
             Status = p.SamplesRemaining > 0 && p.SampleIndex < SampleCount
                 ? $"{p.Status} (captura {Math.Min(p.SampleIndex + 1, SampleCount)} de {SampleCount})"
                 : p.Status;
-            ReportRemote("capturando", p.SampleIndex, Status, capture);
+            ReportRemote(EnrollmentState.Capturing, p.SampleIndex, Status, capture);
         });
 
         try
@@ -144,7 +144,7 @@ public sealed partial class EnrollViewModel : ObservableObject
                 if (!_capture.IsCancellationRequested)
                     Status = "No se pudo capturar la huella.";
                 // Reported as cancelled whether the cancel came from this window or from the web.
-                FinishRemote(_capture.IsCancellationRequested ? "cancelada" : "error", SamplesDone, Status);
+                FinishRemote(_capture.IsCancellationRequested ? EnrollmentState.Cancelled : EnrollmentState.Failed, SamplesDone, Status);
                 return;
             }
 
@@ -152,7 +152,7 @@ public sealed partial class EnrollViewModel : ObservableObject
             await Task.Run(() => _fingerprints.SaveTemplate(member, template));
             IsSaved = true;
             Status = "Huella de " + member.Name + " guardada correctamente.";
-            FinishRemote("guardada", SampleCount, Status);
+            FinishRemote(EnrollmentState.Saved, SampleCount, Status);
             // Raised only after the template has been written.
             TemplateSaved?.Invoke();
         }
@@ -160,7 +160,7 @@ public sealed partial class EnrollViewModel : ObservableObject
         {
             _log.Error("Error al registrar la huella", ex);
             Status = "Error al guardar la huella: " + ex.Message;
-            FinishRemote("error", SamplesDone, Status);
+            FinishRemote(EnrollmentState.Failed, SamplesDone, Status);
         }
         finally
         {
@@ -217,7 +217,7 @@ public sealed partial class EnrollViewModel : ObservableObject
     {
         // If a final state was already sent, for example after saving, this does nothing and the
         // earlier state stands.
-        FinishRemote("cancelada", SamplesDone, "Se cerró la ventana de registro en la PC");
+        FinishRemote(EnrollmentState.Cancelled, SamplesDone, "Se cerró la ventana de registro en la PC");
         _requests?.Release();
     }
 

@@ -1,4 +1,5 @@
 using BridaRia.Core.Engagement;
+using BridaRia.Core.Services;
 
 namespace BridaRia.Core.Config;
 
@@ -74,7 +75,7 @@ public sealed class AccessSettings
     /// <summary>Days before expiry at which the "membership expires" warning begins.</summary>
     public int WarningDaysBefore { get; init; }
     /// <summary>Days remaining at which the expiry text turns from yellow to red.</summary>
-    public int RedDaysBefore { get; init; } = 2;
+    public int RedDaysBefore { get; init; } = DefaultRedDaysBefore;
 
     public bool ValidateClassSchedules { get; init; }
     public bool ValidateSignedWaiver { get; init; }
@@ -136,10 +137,10 @@ public sealed class AccessSettings
     /// </summary>
     public int TemplateReloadSeconds { get; init; } = 120;
     /// <summary>Minutes between automatic restarts of the SDK. 0 disables the restart.</summary>
-    public int ReaderRestartMinutes { get; init; } = 5;
+    public int ReaderRestartMinutes { get; init; } = DefaultReaderRestartMinutes;
     public bool DryRun { get; init; }
     public FingerprintSdk ReaderSdk { get; init; } = FingerprintSdk.Auto;
-    public int FarDenominator { get; init; } = 100000; // 1 false acceptance per 100 000 lookups
+    public int FarDenominator { get; init; } = DefaultFarDenominator; // 1 false acceptance per 100 000 lookups
     /// <summary>
     /// True only when FormatoPlantilla is "ANSI", ignoring case. Any other text, or none, leaves it
     /// false.
@@ -174,7 +175,7 @@ public sealed class AccessSettings
     /// <summary>
     /// FromIni clamps it to 1..6, so 0 shows one entry and 9 shows six.
     /// </summary>
-    public int RecentCount { get; init; } = 6;
+    public int RecentCount { get; init; } = DefaultRecentCount;
     public int StreakDays { get; init; } = 15;
     public bool CelebrateBirthdays { get; init; } = true;
 
@@ -358,10 +359,10 @@ public sealed class AccessSettings
 
             SimulateReader = local.GetBool("HUELLA", "Simulador"),
             TemplateReloadSeconds = Math.Max(15, local.GetInt("HUELLA", "SegundosRecargaHuellas", 120)),
-            ReaderRestartMinutes = Numbers.Clamp(local.GetInt("HUELLA", "MinutosReinicioLector", 5), 0, 120),
+            ReaderRestartMinutes = Numbers.Clamp(local.GetInt("HUELLA", "MinutosReinicioLector", DefaultReaderRestartMinutes), 0, 120),
             DryRun = local.GetBool("HUELLA", "ModoDemo"),
             ReaderSdk = ParseSdk(local.GetString("HUELLA", "SdkLector")),
-            FarDenominator = Numbers.Clamp(local.GetInt("HUELLA", "UmbralFAR", DefaultFarDenominator), ShortDisplayMilliseconds, 10000000),
+            FarDenominator = Numbers.Clamp(local.GetInt("HUELLA", "UmbralFAR", DefaultFarDenominator), 1000, 10000000),
             StoreAnsiTemplates = string.Equals(local.GetString("HUELLA", "FormatoPlantilla"), "ANSI", StringComparison.OrdinalIgnoreCase),
 
             LogoPath = local.GetString("PANTALLA", "Logo"),
@@ -372,10 +373,10 @@ public sealed class AccessSettings
             SoundEnabled = local.GetBool("PANTALLA", "Sonido", true),
             RenewalVoice = local.GetBool("PANTALLA", "VozRenovar", true),
             VoiceName = local.GetString("PANTALLA", "Voz"),
-            VoiceRate = Numbers.Clamp(local.GetInt("PANTALLA", "VozVelocidad"), MinVoiceRate, 10),
+            VoiceRate = Numbers.Clamp(local.GetInt("PANTALLA", "VozVelocidad"), MinVoiceRate, MaxVoiceRate),
             Pronunciations = local.GetSection("PRONUNCIACION"),
-            RecentCount = Numbers.Clamp(local.GetInt("PANTALLA", "UltimosAccesos", 6), 1, 6),
-            StreakDays = Numbers.Clamp(local.GetInt("PANTALLA", "DiasRacha", 15), 0, DefaultTemplateDays),
+            RecentCount = Numbers.Clamp(local.GetInt("PANTALLA", "UltimosAccesos", DefaultRecentCount), 1, 6),
+            StreakDays = Numbers.Clamp(local.GetInt("PANTALLA", "DiasRacha", 15), 0, AccessOrchestrator.StreakWindowDays),
             CelebrateBirthdays = local.GetBool("PANTALLA", "FestejarCumpleanios", true),
             LightMode = local.GetBool("PANTALLA", "ModoLigero"),
             AbsenceDays = Numbers.Clamp(local.GetInt("PANTALLA", "DiasAusencia", DefaultAbsenceDays), 0, 365),

@@ -265,7 +265,7 @@ public sealed class AccessValidator
         date.ToString("dd-MMM-yyyy", Spanish).Replace(".", "").ToUpperInvariant();
 
     private static AccessDecision Deny(string message, AccessBasis basis = AccessBasis.Other) =>
-        AccessDecision.Deny(message, 3000, basis);
+        AccessDecision.Deny(message, AccessSettings.RejectionDisplayMilliseconds, basis);
 
-    private static AccessDecision Grant(string message) => AccessDecision.Grant(message, 1000, AccessBasis.Other);
+    private static AccessDecision Grant(string message) => AccessDecision.Grant(message, AccessSettings.ShortDisplayMilliseconds, AccessBasis.Other);
 }

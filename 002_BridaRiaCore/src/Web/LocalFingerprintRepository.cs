@@ -50,7 +50,7 @@ public sealed class LocalFingerprintRepository : IFingerprintRepository
         });
 
         // Se añade a la copia local para identificarlo sin esperar la siguiente sincronización.
-        _store.UpsertTemplates(new[] { new LocalTemplate(member.IsEmployee, member.IdSocio, member.IsEmployee ? 0 : member.IdSucursal, 0, 2, template) });
+        _store.UpsertTemplates(new[] { new LocalTemplate(member.IsEmployee, member.IdSocio, member.IsEmployee ? 0 : member.IdSucursal, 0, WebSync.DefaultPriority, template) });
         _log.Info($"Huella registrada en el servidor: {(member.IsEmployee ? "empleado" : "socio")} {member.IdSocio} {member.Name}");
     }
 
