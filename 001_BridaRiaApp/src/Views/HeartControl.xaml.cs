@@ -149,7 +149,7 @@ namespace BridaRia.App.Views
 
             Glow.BeginAnimation(OpacityProperty, Cycle(
                 GlowPeriod, TimeSpan.Zero,
-                (ShadowInTheAir, 0), (1, 0.5), (ShadowInTheAir, 1)));
+                (0.6, 0), (1, 0.5), (0.6, 1)));
 
             // Her shadow fades and shrinks while she is in the air.
             Shadow.BeginAnimation(OpacityProperty, Jump(ShadowOpacity, 0.18));
@@ -237,9 +237,9 @@ namespace BridaRia.App.Views
             var offset = TimeSpan.FromMilliseconds(
                 TwinklePeriod.TotalMilliseconds * index / count);
             sparkle.BeginAnimation(OpacityProperty, Cycle(
-                TwinklePeriod, offset, (0, 0), (1, ShadowOpacity), (0, 0.7), (0, 1)));
+                TwinklePeriod, offset, (0, 0), (1, 0.3), (0, 0.7), (0, 1)));
             var waxWane = Cycle(
-                TwinklePeriod, offset, (0.2, 0), (1, ShadowOpacity), (0.2, 0.7), (0.2, 1));
+                TwinklePeriod, offset, (0.2, 0), (1, 0.3), (0.2, 0.7), (0.2, 1));
             // One animation drives both axes so the star grows evenly around its own centre at
             // 0,0.
             sparkle.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, waxWane);
@@ -253,7 +253,7 @@ namespace BridaRia.App.Views
             var offset = TimeSpan.FromMilliseconds(
                 FloatPeriod.TotalMilliseconds * index / Drifts.Length);
             mini.BeginAnimation(OpacityProperty, Cycle(
-                FloatPeriod, offset, (0, 0), (0.95, 0.15), (LandingAt, 0.65), (0, 1)));
+                FloatPeriod, offset, (0, 0), (0.95, 0.15), (0.8, 0.65), (0, 1)));
             mini.RenderTransform.BeginAnimation(TranslateTransform.XProperty, Cycle(
                 FloatPeriod, offset, (0, 0), (drift.X, 1)));
             mini.RenderTransform.BeginAnimation(TranslateTransform.YProperty, Cycle(
