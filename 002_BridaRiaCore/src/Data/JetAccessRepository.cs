@@ -87,13 +87,13 @@ public sealed class JetAccessRepository : IAccessRepository
 
         // Read before the UPDATE, so the inserted Sesion value is this row's count before the
         // session is taken.
-        var quotaId = _db.Scalar<int>(
+        var sessionsBefore = _db.Scalar<int>(
             "SELECT Vigencia FROM tblDetalleMovimientos WHERE IdDetalleMovimiento = {0}", row.MinId);
         _db.Execute("UPDATE tblDetalleMovimientos SET Vigencia = Vigencia-1, Modificado = 1 WHERE IdDetalleMovimiento = {0}", row.MinId);
         _db.Execute(
             "INSERT INTO tblVisitasSesiones(IdMovimientoWeb, IdDetalleMovimiento, IdSucursal, Sesion, IdSocio, IdSucursalSocio, FechaVisita, Modificado) "
             + "VALUES(0, {0}, {1}, {2}, {3}, {4}, Now(), 1)",
-            row.MinId, branchId, quotaId, m.IdSocio, m.IdSucursal);
+            row.MinId, branchId, sessionsBefore, m.IdSocio, m.IdSucursal);
         // The total across all matching rows, less the one taken. Example: rows holding 3 and 2
         // give Sum 5; the lowest-id row drops to 2 and 4 is returned.
         return row.Sum - 1;
@@ -108,28 +108,28 @@ public sealed class JetAccessRepository : IAccessRepository
         // a web session is available.
         if (row == null || row.MinId <= 0) return null;
 
-        var quotaId = _db.Scalar<int>(
+        var sessionsBefore = _db.Scalar<int>(
             "SELECT Sesiones FROM tblMovimientosWeb WHERE IdMovimientoWeb = {0}", row.MinId);
         _db.Execute("UPDATE tblMovimientosWeb SET Sesiones = Sesiones-1, Modificado = 1 WHERE IdMovimientoWeb = {0}", row.MinId);
         _db.Execute(
             "INSERT INTO tblVisitasSesiones(IdMovimientoWeb, IdDetalleMovimiento, IdSucursal, Sesion, IdSocio, IdSucursalSocio, FechaVisita, Modificado) "
             + "VALUES({0}, 0, {1}, {2}, {3}, {4}, Now(), 1)",
-            row.MinId, branchId, quotaId, m.IdSocio, m.IdSucursal);
+            row.MinId, branchId, sessionsBefore, m.IdSocio, m.IdSucursal);
         // Same rule as TakeSession: the sum across all web rows, minus the one just taken.
         return row.Sum - 1;
     }
 
     public bool HasSessionPlans(Member m)
     {
-        var a = _db.Scalar<long?>(
+        var sessionDetailId = _db.Scalar<long?>(
             "SELECT IdDetalleMovimiento FROM tblDetalleMovimientos A INNER JOIN tblMovimientos B ON A.IdMovimiento = B.IdMovimiento "
             + "WHERE TipoVigencia = 4 AND Status = 0 AND A.IdSocio = {0} AND A.IdSucursalSocio = {1}", m.IdSocio, m.IdSucursal);
         // A null result compares false, so no row falls through to the web check.
-        if (a > 0) return true;
+        if (sessionDetailId > 0) return true;
 
-        var b = _db.Scalar<long?>(
+        var webMovementId = _db.Scalar<long?>(
             "SELECT IdMovimientoWeb FROM tblMovimientosWeb WHERE Sesiones > 0 AND Status = 0 AND IdSocio = {0} AND IdSucursalSocio = {1}", m.IdSocio, m.IdSucursal);
-        return b > 0;
+        return webMovementId > 0;
     }
 
     /// <summary>

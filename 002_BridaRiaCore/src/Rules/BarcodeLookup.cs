@@ -64,8 +64,8 @@ public sealed class BarcodeLookup
     {
         if (code.StartsWith('*'))
         {
-            return long.TryParse(code[1..], out var userStar)
-                ? _repo.FindUserById(userStar)
+            return long.TryParse(code[1..], out var userId)
+                ? _repo.FindUserById(userId)
                 : null;
         }
 

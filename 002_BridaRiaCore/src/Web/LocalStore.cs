@@ -569,8 +569,8 @@ SELECT $k, $e, $id, $f WHERE NOT EXISTS (
             cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
         }
 
-        var value_ = cmd.ExecuteScalar();
+        var result = cmd.ExecuteScalar();
         // DBNull is turned into null so callers can use ?? and "is string".
-        return value_ is DBNull ? null : value_;
+        return result is DBNull ? null : result;
     }
 }

@@ -471,10 +471,10 @@ public sealed class WebSync : IDisposable
     private void DownloadPhotos()
     {
         if (_photosPath.Length == 0) return;   // no photo folder configured
-        foreach (var (isEmployee, id, token, path) in _store.PhotosToDownload(PhotosPerCycle))
+        foreach (var (isEmployee, id, code, path) in _store.PhotosToDownload(PhotosPerCycle))
         {
-            // The file name is derived from the token; strip everything that is not part of it.
-            var safe = new string(token.Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray());
+            // The file name is derived from the code; strip everything that is not part of it.
+            var safe = new string(code.Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray());
             var bytes = _api.Download(path);
             if (bytes != null && safe.Length > 0)
             {
@@ -488,7 +488,7 @@ public sealed class WebSync : IDisposable
                 File.Move(tmp, target);
             }
             // The photo is marked as downloaded even when the download returned nothing or the
-            // token was empty, so a bad photo is never fetched again on every cycle.
+            // code was empty, so a bad photo is never fetched again on every cycle.
             _store.MarkPhotoDownloaded(isEmployee, id);   // marked even when empty: no retry spiral
         }
     }
