@@ -412,8 +412,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     catch (Exception ex) { _log.Warn("No se pudo actualizar la fecha de la huella: " + ex.Message); }
                     return processed;
                 });
-                var processedResult = result;
-                images = await Task.Run(() => LoadImages(processedResult));
+                images = await Task.Run(() => LoadImages(result));
                 ShowResult(result, images);
             }
             catch (Exception ex)

@@ -147,8 +147,7 @@ public partial class CarouselControl
         if (_shownInLap >= _folder.Count)
         {
             _shownInLap = 0;
-            var refreshed = await Task.Run(_folder.Refresh);
-            _folder = refreshed;
+            _folder = await Task.Run(_folder.Refresh);
             LogCount();
         }
 

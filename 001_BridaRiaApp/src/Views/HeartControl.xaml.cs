@@ -217,13 +217,12 @@ namespace BridaRia.App.Views
         {
             // AutoReverse makes one swing per hop, so a full sway from -6 to 6 and back takes two
             // hops.
-            var sway = new DoubleAnimation(-SwayDegrees, SwayDegrees, HopPeriod)
+            return new DoubleAnimation(-SwayDegrees, SwayDegrees, HopPeriod)
             {
                 AutoReverse = true,
                 RepeatBehavior = RepeatBehavior.Forever,
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut },
             };
-            return sway;
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ public partial class WeekBarsControl : UserControl
     {
         // A goal of zero or less never counts as reached.
         bool reached = goal > 0 && days >= goal;
-        var bar = new Rectangle
+        return new Rectangle
         {
             Width = BarWidth,
             Height = days == 0 ? EmptyStub : days * DayHeight,
@@ -80,7 +80,6 @@ public partial class WeekBarsControl : UserControl
             RenderTransformOrigin = new System.Windows.Point(0.5, 1),
             RenderTransform = new ScaleTransform()
         };
-        return bar;
     }
 
     void MarkCurrentWeek(double barLeft, Brush fill)

@@ -219,10 +219,9 @@ public sealed class DbSession : IDisposable
             throw new ObjectDisposedException(nameof(DbSession));
         }
 
-        DbConnection? connection = _connection;
-        if (connection is not null && connection.State == ConnectionState.Open)
+        if (_connection is not null && _connection.State == ConnectionState.Open)
         {
-            return _connection!;
+            return _connection;
         }
 
         _connection?.Dispose();

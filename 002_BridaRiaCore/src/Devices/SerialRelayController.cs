@@ -255,8 +255,7 @@ public sealed class SerialRelayController : IRelayController
         // The lock is held through the retry, so no other command can slip in between attempts.
         lock (_gate)
         {
-            ISerialLine? existing = _line;
-            bool alreadyOpen = existing is not null && existing.IsOpen;
+            bool alreadyOpen = _line is not null && _line.IsOpen;
 
             while (true)
             {
@@ -288,10 +287,9 @@ public sealed class SerialRelayController : IRelayController
     /// </summary>
     private ISerialLine EnsureLine()
     {
-        ISerialLine? open = _line;
-        if (open is not null && open.IsOpen)
+        if (_line is not null && _line.IsOpen)
         {
-            return _line!;
+            return _line;
         }
 
         DropLine();

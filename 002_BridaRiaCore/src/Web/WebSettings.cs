@@ -61,8 +61,7 @@ public sealed record WebSettings(
         // agent.
         if (!Uri.TryCreate(server, UriKind.Absolute, out var uri))
             throw new InvalidOperationException("[WEB] Servidor no es una dirección válida: " + server);
-        bool loopback = uri.IsLoopback;
-        if (uri.Scheme != Uri.UriSchemeHttps && !(loopback && uri.Scheme == Uri.UriSchemeHttp))
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.IsLoopback && uri.Scheme == Uri.UriSchemeHttp))
             throw new InvalidOperationException("[WEB] Servidor debe empezar con https:// (" + server + ")");
     }
 }
