@@ -54,7 +54,7 @@ public static class WavFile
             }
 
             if (tag == "fmt ")
-            {   // the format code, channel count and sample rate precede the byte rate
+            {
                 // Format code (2 bytes), channels (2) and sample rate (4) precede the byte rate.
                 reader.ReadBytes(FormatBytesBeforeByteRate);
                 bytesPerSecond = reader.ReadUInt32();

@@ -7,7 +7,7 @@ using BridaRia.Core.Services;
 namespace BridaRia.Core.Web;
 
 /// <summary>
-/// Keeps this lector in step with the web server of the gym it belongs to (APIS.md): members,
+/// Keeps this lector in step with the web server of the gym it belongs to: members,
 /// employees, fingerprints, the visit history and the photos go down every <see cref="WebSettings.SyncSeconds"/>;
 /// the visits recorded locally go up. Buffer-less on purpose — a failed cycle leaves the local
 /// copy as it was and the next one retries; a person is only told when the condition starts or
@@ -218,7 +218,7 @@ public sealed class WebSync : IDisposable
     private void FullMembers(DateTime today)
     {
         // Keyset pages from the bottom: `siguiente` is the id the next page continues after, so
-        // nobody in a stable date walk is visited twice or skipped (APIS.md).
+        // nobody in a stable date walk is visited twice or skipped.
         var wipeAt = _clock.Now.Ticks;
         string? cut = null;
         long after = 0;
@@ -345,7 +345,7 @@ public sealed class WebSync : IDisposable
                 ["cursor"] = cursor == null ? null : long.Parse(cursor, CultureInfo.InvariantCulture)
             });
             // The engagement engine's previous-visit queries (saludo de aniversario) must see the
-            // past, not just this lector's history (APIS.md, fase 4).
+            // past, not just this lector's history.
             _store.AddServerVisits(json.GetProperty("visitas").EnumerateArray().Select(v => (
                 v.GetProperty("idVisita").GetInt64(),
                 v.GetProperty("esEmpleado").GetBoolean(),
@@ -393,7 +393,7 @@ public sealed class WebSync : IDisposable
         var json = _api.Call("gimnasio", new Dictionary<string, object?>
         {
             // The version this lector already has saved: the logo travels only when it
-            // changes, so the common cycle moves no image bytes (APIS.md, gimnasio).
+            // changes, so the common cycle moves no image bytes.
             ["logoVersion"] = _store.GetState(KeyLogoVersion)
         });
         _store.SetState(KeyGymName, Text(json, "gimnasio"));

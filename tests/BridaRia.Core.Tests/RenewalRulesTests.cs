@@ -9,8 +9,8 @@ using BridaRia.Core.Voice;
 
 namespace BridaRia.Core.Tests;
 
-/// <summary>The rules behind the Core's compile gaps.</summary>
-public class GapRulesTests
+/// <summary>Expiry and renewal: the extension's grace, the red days, a used-up session package.</summary>
+public class RenewalRulesTests
 {
     [Fact]
     public void ExpiredMemberCoveredByTheExtension_GetsGracePeriodAndTheExpiredVoiceLine()
