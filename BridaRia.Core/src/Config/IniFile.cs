@@ -39,7 +39,7 @@ public sealed class IniFile
 
     // UTF-8 is tried first; a file saved in the local code page (accents in the
     // greeting, session names) still parses instead of losing those keys.
-    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+    private static readonly Encoding Latin1 = Encoding.Latin1;
 
     /// <summary>
     /// Strict UTF-8 throws on invalid bytes, which is what triggers the fallback. Latin-1 maps
